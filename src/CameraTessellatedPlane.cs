@@ -116,10 +116,9 @@ public class CameraTessellatedPlane : MonoBehaviour
 
     int GetResolutionAtDistance(float camAxis, float size)
     {
-        float halfSize = size * 0.5f;
-        // The distance is measured from halfSize, which is the plane's edge in local space, not
-        // its centre, because vertices are centred on the origin.
-        float dist = Mathf.Clamp01(Mathf.Abs(camAxis - halfSize) / highResRadius);
+        // The distance is measured from the plane's centre, the local origin, because the
+        // vertices are centred on it.
+        float dist = Mathf.Clamp01(Mathf.Abs(camAxis) / highResRadius);
         // The value is maxResolution at distance 0 and falls linearly to baseResolution at
         // highResRadius or more. With 100, 10 and radius 5, a distance of 2.5 gives 55.
         return Mathf.RoundToInt(Mathf.Lerp(maxResolution, baseResolution, dist));

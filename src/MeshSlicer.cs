@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -246,20 +247,24 @@ public static class MeshSlicer
         Mesh upperMesh = new Mesh { name = mesh.name + "_Upper", subMeshCount = subMeshCount };
         Mesh lowerMesh = new Mesh { name = mesh.name + "_Lower", subMeshCount = subMeshCount };
 
+        // SetVertices replaces the whole vertex buffer, so each half gets all its submeshes'
+        // vertices in one list. Each submesh's triangles index its own list from 0, so they are
+        // offset by the vertices of the submeshes before it.
+        upperMesh.SetVertices(upperVertsPerSub.SelectMany(v => v).ToList());
+        upperMesh.SetNormals(upperNormsPerSub.SelectMany(n => n).ToList());
+        upperMesh.SetUVs(0, upperUVsPerSub.SelectMany(uv => uv).ToList());
+
+        lowerMesh.SetVertices(lowerVertsPerSub.SelectMany(v => v).ToList());
+        lowerMesh.SetNormals(lowerNormsPerSub.SelectMany(n => n).ToList());
+        lowerMesh.SetUVs(0, lowerUVsPerSub.SelectMany(uv => uv).ToList());
+
+        int upperOffset = 0, lowerOffset = 0;
         for (int sm = 0; sm < subMeshCount; sm++)
         {
-            // SetVertices replaces the whole vertex buffer on every pass, so only the last
-            // submesh's vertices remain. Each submesh's triangles index its own list from 0, so
-            // the loop relies on that.
-            upperMesh.SetVertices(upperVertsPerSub[sm]);
-            upperMesh.SetNormals(upperNormsPerSub[sm]);
-            upperMesh.SetUVs(0, upperUVsPerSub[sm]);
-            upperMesh.SetTriangles(upperTriPerSub[sm], sm);
-
-            lowerMesh.SetVertices(lowerVertsPerSub[sm]);
-            lowerMesh.SetNormals(lowerNormsPerSub[sm]);
-            lowerMesh.SetUVs(0, lowerUVsPerSub[sm]);
-            lowerMesh.SetTriangles(lowerTriPerSub[sm], sm);
+            upperMesh.SetTriangles(upperTriPerSub[sm].ConvertAll(i => i + upperOffset), sm);
+            lowerMesh.SetTriangles(lowerTriPerSub[sm].ConvertAll(i => i + lowerOffset), sm);
+            upperOffset += upperVertsPerSub[sm].Count;
+            lowerOffset += lowerVertsPerSub[sm].Count;
         }
 
         GameObject upperGO = new GameObject(original.name + "_Upper");
