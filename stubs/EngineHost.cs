@@ -58,6 +58,9 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Behaviours())
                 if (b.awake && b.enabled && b.go.activeInHierarchy) Send(b, "OnDisable");
             Application.isPlaying = true;
+            time = 0;
+            Time.time = 0f;
+            Time.frameCount = 0;
             foreach (MonoBehaviour b in Behaviours()) b.awake = b.started = false;
             foreach (GameObject go in scene.ToArray())
                 if (go.transform.parent == null) Wake(go);
