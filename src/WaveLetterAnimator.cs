@@ -14,11 +14,9 @@ public class WaveLetterAnimator : LetterAnimator
     [Tooltip("Phase in radians")]
     public float phaseOffset = 0f;
 
-    [Header("Beat")]
-    [Tooltip("Extra scale given by a beat")]
-    public float beatScale = 0.3f;
-    [Tooltip("How fast the beat pulse eases back, per second")]
-    public float beatDecay = 4f;
+    // A beat scales the letter up by this much, easing back at this rate per second.
+    private const float BeatScale = 0.3f;
+    private const float BeatDecay = 4f;
 
     private Vector3 basePosition;
     private float pulse;
@@ -34,12 +32,12 @@ public class WaveLetterAnimator : LetterAnimator
         transform.localPosition = basePosition + Vector3.up * wave;
 
         // The pulse eases back towards zero, so a beat reads as a short pop.
-        pulse = Mathf.Lerp(pulse, 0f, beatDecay * Time.deltaTime);
+        pulse = Mathf.Lerp(pulse, 0f, BeatDecay * Time.deltaTime);
         transform.localScale = Vector3.one * (1f + pulse);
     }
 
     public override void OnBeat()
     {
-        pulse = beatScale;
+        pulse = BeatScale;
     }
 }

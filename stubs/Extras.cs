@@ -42,14 +42,13 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public float progress { get; internal set; }
-        public bool isDone { get; internal set; }
         public bool allowSceneActivation = true;
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Additive }
 
     public struct Scene
     {
@@ -76,7 +75,7 @@ namespace UnityEngine.SceneManagement
         {
             loading.Remove(sceneName);
             loaded.Remove(sceneName);
-            return new AsyncOperation { progress = 1f, isDone = true };
+            return new AsyncOperation { progress = 1f };
         }
 
         public static Scene GetSceneByName(string sceneName) =>
@@ -89,7 +88,6 @@ namespace UnityEngine.SceneManagement
                 AsyncOperation op = pair.Value;
                 op.progress = Math.Min(op.progress + 0.3f, op.allowSceneActivation ? 1f : 0.9f);
                 if (op.progress < 1f) continue;
-                op.isDone = true;
                 loading.Remove(pair.Key);
                 loaded.Add(pair.Key);
             }

@@ -184,8 +184,6 @@ namespace UnityEngine
         Material[] mats = new Material[0];
         bool instanced;
 
-        public bool enabled = true;
-
         public Material sharedMaterial { get => mats.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
         public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
 
