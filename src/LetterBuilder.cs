@@ -11,7 +11,11 @@ public class LetterBuilder : MonoBehaviour
 
     void Start()
     {
-        BuildLetter(letter);
+        // A beat in the frame the letter was spawned may have built it already.
+        if (transform.childCount == 0)
+        {
+            BuildLetter(letter);
+        }
     }
 
     public void BuildLetter(char c)

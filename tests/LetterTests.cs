@@ -4,10 +4,10 @@ using Xunit;
 
 public class LetterTests : SceneTest
 {
-    (TextScroller scroller, LetterBeatTimer beat, VoxelExplosionManager explosion) PlayLetters()
+    (TextScroller scroller, LetterBeatTimer beat, VoxelExplosionManager explosion) PlayLetters(float startX = 12f)
     {
         DemoScene.MainCamera();
-        var letters = DemoScene.Letters(new Vector3(12f, 0f, 0f));
+        var letters = DemoScene.Letters(new Vector3(startX, 0f, 0f));
         EngineHost.Play();
         return letters;
     }
@@ -88,7 +88,8 @@ public class LetterTests : SceneTest
     [Fact]
     public void BeatCyclesThePoolRebuildsEveryLetterAndPulsesTheAnimators()
     {
-        var (scroller, beat, _) = PlayLetters();
+        // From x 12.2 the W comes into view in the frame of the first beat.
+        var (scroller, beat, _) = PlayLetters(12.2f);
         Run(0.5f - Dt);
         Assert.All(scroller.GetComponentsInChildren<VoxelExplosionBlock>(), b => Assert.Equal("BlockA(Clone)", b.name));
 
@@ -97,10 +98,13 @@ public class LetterTests : SceneTest
         VoxelExplosionBlock[] blocks = scroller.GetComponentsInChildren<VoxelExplosionBlock>();
         Assert.Equal(scroller.GetComponentsInChildren<LetterBuilder>().Sum(l => Filled(l.letter)), blocks.Length);
         Assert.All(blocks, b => Assert.Equal("BlockB(Clone)", b.name));
+        EngineHost.RunFrame(Dt);
         Assert.All(scroller.GetComponentsInChildren<WaveLetterAnimator>(), a => Assert.True(a.transform.localScale.x > 1.1f));
+        Assert.Equal(7, scroller.GetComponentsInChildren<LetterBuilder>().Length);
+        Assert.All(scroller.GetComponentsInChildren<LetterBuilder>(), l => Assert.Equal(Filled(l.letter), l.transform.childCount));
 
         // The pulse eases back before the next beat.
-        Run(1f - Dt);
+        Run(1f - 2 * Dt);
         Assert.All(scroller.GetComponentsInChildren<WaveLetterAnimator>(), a => Assert.True(a.transform.localScale.x < 1.1f));
     }
 
