@@ -26,7 +26,11 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public bool convex;
 
-        Vector3[] WorldVertices() => sharedMesh.vertices.Select(transform.TransformPoint).ToArray();
+        Vector3[] WorldVertices()
+        {
+            Matrix4x4 toWorld = transform.localToWorldMatrix;
+            return sharedMesh.vertices.Select(toWorld.MultiplyPoint3x4).ToArray();
+        }
 
         /// <summary>The world-space box around the mesh.</summary>
         public override Bounds bounds => sharedMesh == null ? new Bounds(transform.position, Vector3.zero) : Bounds.FromPoints(WorldVertices());
