@@ -91,34 +91,26 @@ namespace UnityEngine
             return m;
         }
 
-        // The mesh with each blend shape applied at weight / frame weight.
-        internal Mesh Posed(Func<int, float> weight)
+        // Writes this mesh into target with each blend shape applied at weight / frame weight.
+        internal void BakeInto(Mesh target, Func<int, float> weight)
         {
-            Mesh m = Copy();
-            m.verts = vertices;
-            m.norms = normals;
+            Vector3[] v = vertices, n = normals;
             for (int s = 0; s < shapes.Count; s++)
             {
                 float k = weight(s) / shapes[s].weight;
                 if (k == 0f) continue;
-                for (int i = 0; i < m.verts.Length; i++)
+                for (int i = 0; i < v.Length; i++)
                 {
-                    m.verts[i] += shapes[s].vertices[i] * k;
-                    if (shapes[s].normals != null && i < m.norms.Length) m.norms[i] += shapes[s].normals[i] * k;
+                    v[i] += shapes[s].vertices[i] * k;
+                    if (shapes[s].normals != null && i < n.Length) n[i] += shapes[s].normals[i] * k;
                 }
             }
-            m.RecalculateBounds();
-            return m;
-        }
-
-        internal void CopyFrom(Mesh m)
-        {
-            verts = m.verts;
-            norms = m.norms;
-            uvs = m.uvs;
-            cols = m.cols;
-            subMeshes = m.subMeshes.ToList();
-            box = m.box;
+            target.verts = v;
+            target.norms = n;
+            target.uvs = uvs;
+            target.cols = cols;
+            target.subMeshes = subMeshes.ToList();
+            target.RecalculateBounds();
         }
 
         internal static Mesh Quad()
@@ -232,7 +224,7 @@ namespace UnityEngine
         }
 
         /// <summary>Writes the current pose, blend shapes applied, into mesh.</summary>
-        public void BakeMesh(Mesh mesh) => mesh.CopyFrom(sharedMesh.Posed(GetBlendShapeWeight));
+        public void BakeMesh(Mesh mesh) => sharedMesh.BakeInto(mesh, GetBlendShapeWeight);
     }
 
     public class Material : Object
