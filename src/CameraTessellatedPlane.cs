@@ -31,7 +31,9 @@ public class CameraTessellatedPlane : MonoBehaviour
         {
             targetCamera = Camera.main;
         }
-        Regenerate();
+        // With no camera there is nothing to measure from; Update waits for one the same way.
+        if (targetCamera != null)
+            Regenerate();
     }
 
     void Update()
@@ -51,7 +53,10 @@ public class CameraTessellatedPlane : MonoBehaviour
     {
         lastCamPosition = targetCamera.transform.position;
 
-        // A new Mesh is made on every rebuild, and the previous one is not destroyed here.
+        // A new Mesh is made on every rebuild, so the previous one is destroyed here. Immediate,
+        // because Destroy is not allowed in edit mode.
+        if (generatedMesh != null)
+            DestroyImmediate(generatedMesh);
         generatedMesh = new Mesh();
         generatedMesh.name = "TessellatedPlane";
 

@@ -16,7 +16,8 @@ public class ColliderFromMesh : MonoBehaviour
             // A non-convex collider uses the exact triangle mesh, so it only works with static or
             // kinematic bodies.
             col.convex = false;
-            mf.sharedMesh.RecalculateBounds();
+            if (mf.sharedMesh != null)
+                mf.sharedMesh.RecalculateBounds();
             // Assigning again after the bounds are recalculated makes the collider pick up the
             // updated mesh.
             col.sharedMesh = mf.sharedMesh;

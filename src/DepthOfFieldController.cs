@@ -121,8 +121,10 @@ public class DepthOfFieldController : MonoBehaviour
         // Calculate distance from camera to target
         float distance = Vector3.Distance(targetCamera.transform.position, targetObject.transform.position);
         
-        // Set focus distance directly
-        depthOfField.focusDistance.value = distance;
+        // Focus distance acts only in Bokeh mode and with its override on, which an added or
+        // untouched override lacks
+        depthOfField.mode.Override(DepthOfFieldMode.Bokeh);
+        depthOfField.focusDistance.Override(distance);
     }
     
     /// <summary>

@@ -108,7 +108,8 @@ public class GoldenFractalFern : MonoBehaviour
         Vector3 originalPosition = position;
         float blend = 0f;
 
-        if (blendToTarget > 0f && targetCollider != null)
+        // The collider is cached in Awake, so the target is checked too in case it was cleared since.
+        if (blendToTarget > 0f && targetCollider != null && conformTarget != null)
         {
             Vector3 dirToTarget = (conformTarget.position - position).normalized;
             Ray ray = new Ray(position, dirToTarget);

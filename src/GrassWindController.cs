@@ -126,6 +126,9 @@ public class GrassWindController : MonoBehaviour
 
     void OnRenderObject()
     {
+        // A blade count raised in the Inspector needs a larger buffer than the one built.
+        if (bladeBuffer != null && bladeBuffer.count < bladeCount)
+            ReleaseBuffer();
         if (!initialized)
             InitBuffer();
 

@@ -55,6 +55,8 @@ public class InfiniteWaveGridController : MonoBehaviour
         if (mainCam == null)
         {
             Debug.LogError("InfiniteWaveGridController: no Camera tagged MainCamera in scene!");
+            enabled = false;
+            return;
         }
 
         // Cache the vertical distance from camera to this object's pivot

@@ -62,8 +62,8 @@ public class LoadSceneOnActivation : MonoBehaviour
 
         scenesLoadedCount++;
 
-        // If all scenes are loaded, enable the timelineGameObject
-        if (scenesLoadedCount >= sceneNames.Length && timelineGameObject != null)
+        // If all scenes are loaded, enable the timelineGameObject; empty names were never loaded
+        if (scenesLoadedCount >= System.Array.FindAll(sceneNames, n => !string.IsNullOrEmpty(n)).Length && timelineGameObject != null)
         {
             timelineGameObject.SetActive(true);
         }

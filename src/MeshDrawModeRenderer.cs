@@ -16,10 +16,10 @@ public class MeshDrawModeRenderer : MonoBehaviour
         mesh = GetComponent<MeshFilter>().sharedMesh;
 
         Vector3[] verts = mesh.vertices;
-        Vector3[] norms = mesh.normals;
-        Vector2[] uvs = mesh.uv;
-        // Without vertex colours the buffer is filled with zeros so that the shader always has a
-        // colour for each vertex.
+        // Without normals, uvs or vertex colours the buffer is filled with zeros so that the shader
+        // always has a value for each vertex, and no buffer is made empty.
+        Vector3[] norms = mesh.normals.Length > 0 ? mesh.normals : new Vector3[verts.Length];
+        Vector2[] uvs = mesh.uv.Length > 0 ? mesh.uv : new Vector2[verts.Length];
         Color[] cols = mesh.colors.Length > 0 ? mesh.colors : new Color[verts.Length];
         int[] tris = mesh.triangles;
 

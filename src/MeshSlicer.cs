@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 /// <summary>
 /// Cuts a mesh by a world-space plane into two new GameObjects, each with its own collider and
@@ -31,9 +32,9 @@ public static class MeshSlicer
         // Original vertex data
         Vector3[] verts = mesh.vertices;
         // Normals and uv are indexed with the same vertex indices as positions, so a mesh with no
-        // normals or no UVs fails with an index error below.
-        Vector3[] normals = mesh.normals;
-        Vector2[] uvs = mesh.uv;
+        // normals or no UVs gets zeros for each vertex.
+        Vector3[] normals = mesh.normals.Length > 0 ? mesh.normals : new Vector3[verts.Length];
+        Vector2[] uvs = mesh.uv.Length > 0 ? mesh.uv : new Vector2[verts.Length];
 
         // Prepare lists to submesh data for upper and lower halves
         var upperVertsPerSub = new List<Vector3>[subMeshCount];
@@ -243,9 +244,12 @@ public static class MeshSlicer
             }
         }
 
-        // Build upper and lower meshes with submeshes
+        // Build upper and lower meshes with submeshes. The vertices are not welded, so a large half
+        // needs 32-bit indices past 65535 vertices.
         Mesh upperMesh = new Mesh { name = mesh.name + "_Upper", subMeshCount = subMeshCount };
         Mesh lowerMesh = new Mesh { name = mesh.name + "_Lower", subMeshCount = subMeshCount };
+        upperMesh.indexFormat = upperVertsPerSub.Sum(v => v.Count) > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+        lowerMesh.indexFormat = lowerVertsPerSub.Sum(v => v.Count) > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
 
         // SetVertices replaces the whole vertex buffer, so each half gets all its submeshes'
         // vertices in one list. Each submesh's triangles index its own list from 0, so they are
@@ -313,7 +317,8 @@ public static class MeshSlicer
     {
         go.transform.position = original.transform.position;
         go.transform.rotation = original.transform.rotation;
-        go.transform.localScale = original.transform.localScale;
+        // The halves have no parent, so they take the original's world scale.
+        go.transform.localScale = original.transform.lossyScale;
 
         var mf = go.AddComponent<MeshFilter>();
         mf.mesh = mesh;

@@ -30,6 +30,7 @@ public class ObjectMover : MonoBehaviour
     public bool playOnStart = true;
 
     private Coroutine movementCoroutine;
+    private Coroutine stepCoroutine;
 
     void Start()
     {
@@ -41,8 +42,7 @@ public class ObjectMover : MonoBehaviour
 
     public void StartSequence()
     {
-        if (movementCoroutine != null)
-            StopCoroutine(movementCoroutine);
+        StopSequence();
         movementCoroutine = StartCoroutine(RunSequence());
     }
 
@@ -50,20 +50,25 @@ public class ObjectMover : MonoBehaviour
     {
         if (movementCoroutine != null)
             StopCoroutine(movementCoroutine);
+        // The step under way runs as its own coroutine, so it is stopped too.
+        if (stepCoroutine != null)
+            StopCoroutine(stepCoroutine);
     }
 
     IEnumerator RunSequence()
     {
-        // Throws if the list is empty. The start space follows only the first step's
-        // useLocalPosition.
+        // The start space follows only the first step's useLocalPosition.
+        if (movementSteps.Count == 0)
+            yield break;
         Vector3 startPos = movementSteps[0].useLocalPosition ? transform.localPosition : transform.position;
 
         do
         {
+            int passFrame = Time.frameCount;
             for (int i = 0; i < movementSteps.Count; i++)
             {
                 MovementStep step = movementSteps[i];
-                yield return StartCoroutine(MoveToStep(step, startPos));
+                yield return stepCoroutine = StartCoroutine(MoveToStep(step, startPos));
                 // Each step starts from where the object really ended, which can differ from
                 // targetPosition after blending.
                 startPos = step.useLocalPosition ? transform.localPosition : transform.position;
@@ -71,6 +76,11 @@ public class ObjectMover : MonoBehaviour
                 if (step.waitAfter > 0f)
                     yield return new WaitForSeconds(step.waitAfter);
             }
+
+            // A pass with no distance and no wait takes no frame; looping it again at once would
+            // never yield.
+            if (Time.frameCount == passFrame)
+                yield return null;
         }
         while (loop);
     }
@@ -106,10 +116,12 @@ public class ObjectMover : MonoBehaviour
             Vector3 pos = Vector3.Lerp(start, end, easedT);
 
             // If blending enabled and entering blend phase, remap the position along a quadratic bezier
+            // that begins where the straight path is at blendStartT
             if (blending && normT >= step.blendStartT && normT <= step.blendEndT && nextTarget.HasValue)
             {
                 float blendPhase = Mathf.InverseLerp(step.blendStartT, step.blendEndT, normT);
-                pos = QuadraticBezier(start, end, nextTarget.Value, blendPhase);
+                Vector3 blendStart = Vector3.Lerp(start, end, step.easeCurve.Evaluate(step.blendStartT));
+                pos = QuadraticBezier(blendStart, end, nextTarget.Value, blendPhase);
             }
 
             currentPos = pos;

@@ -64,11 +64,13 @@ public class SkinnedMeshVoxelizer : MonoBehaviour
             skinnedMeshRenderer.materials = transparentMats;
         }
 
-        // This check runs after the materials may have been swapped, so with a missing pool the
-        // model can stay hidden while the component disables itself.
+        // This check runs after the materials may have been swapped, so with a missing pool they
+        // are put back before the component disables itself.
         if (skinnedMeshRenderer == null || prefabPool == null || prefabPool.prefabVariants.Count == 0)
         {
             Debug.LogError("Assign SkinnedMeshRenderer, PrefabPool, and Transparent Material (if hiding).");
+            if (originalMaterials != null)
+                skinnedMeshRenderer.materials = originalMaterials;
             enabled = false;
             return;
         }
@@ -97,8 +99,6 @@ public class SkinnedMeshVoxelizer : MonoBehaviour
         // Restore original materials when destroyed
         if (originalMaterials != null && skinnedMeshRenderer != null)
         {
-            // This also runs when the component disabled itself in Start after the swap, so the
-            // model becomes visible again.
             skinnedMeshRenderer.materials = originalMaterials;
         }
     }

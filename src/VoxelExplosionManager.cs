@@ -45,6 +45,8 @@ public class VoxelExplosionManager : MonoBehaviour
 
     public void Implode()
     {
+        // An implode by hand replaces the pending auto implode, which would cut a later explosion short.
+        CancelInvoke(nameof(Implode));
         // Pressing C while not exploding snaps blocks back to poses last saved by Explode; a block
         // never exploded snaps to its zero pose.
         foreach (var block in scrollerRoot.GetComponentsInChildren<VoxelExplosionBlock>())

@@ -189,21 +189,26 @@ namespace UnityEngine
         static void Step(Coroutine co)
         {
             co.lastFrame = Time.frameCount;
-            try
+            // A yielded coroutine that has already ended holds nothing up: the caller goes on at once.
+            do
             {
-                if (!co.routine.MoveNext())
+                try
+                {
+                    if (!co.routine.MoveNext())
+                    {
+                        co.done = true;
+                        return;
+                    }
+                }
+                catch (Exception e)
                 {
                     co.done = true;
+                    Debug.LogError($"{e.GetType().Name}: {e.Message} (coroutine of {co.owner.GetType().Name})");
                     return;
                 }
+                co.waitingOn = co.routine.Current;
             }
-            catch (Exception e)
-            {
-                co.done = true;
-                Debug.LogError($"{e.GetType().Name}: {e.Message} (coroutine of {co.owner.GetType().Name})");
-                return;
-            }
-            co.waitingOn = co.routine.Current;
+            while (co.waitingOn is Coroutine inner && inner.done);
             if (co.waitingOn is WaitForSeconds w) co.resumeAt = Time.time + w.seconds;
         }
 
@@ -229,8 +234,8 @@ namespace UnityEngine
         {
             foreach (var call in invokes.ToArray())
             {
-                if (Time.time < call.at) continue;
-                invokes.Remove(call);
+                // A call cancelled by an earlier one in this frame is gone from the list.
+                if (Time.time < call.at || !invokes.Remove(call)) continue;
                 if (call.owner && call.owner.go.activeInHierarchy) Send(call.owner, call.method);
             }
         }
@@ -241,11 +246,16 @@ namespace UnityEngine
             {
                 Object obj = destroyQueue[0];
                 destroyQueue.RemoveAt(0);
-                if (!obj) continue;
-                if (obj is GameObject go) DestroyTree(go);
-                else if (obj is Component c) DestroyComponent(c);
-                else obj.destroyed = true;
+                DestroyNow(obj);
             }
+        }
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (!obj) return;
+            if (obj is GameObject go) DestroyTree(go);
+            else if (obj is Component c) DestroyComponent(c);
+            else obj.destroyed = true;
         }
 
         static void DestroyTree(GameObject root)

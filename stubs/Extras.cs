@@ -108,9 +108,23 @@ namespace UnityEngine.Rendering
         public bool active = true;
     }
 
-    public sealed class MinFloatParameter
+    public enum IndexFormat { UInt16, UInt32 }
+
+    /// <summary>A value acts on the effect only while its override is on.</summary>
+    public class VolumeParameter<T>
     {
-        public float value;
+        public T value;
+        public bool overrideState;
+
+        public void Override(T x)
+        {
+            overrideState = true;
+            value = x;
+        }
+    }
+
+    public sealed class MinFloatParameter : VolumeParameter<float>
+    {
         public MinFloatParameter(float value, float min) { this.value = value; }
     }
 
@@ -141,8 +155,13 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
+    public enum DepthOfFieldMode { Off, Gaussian, Bokeh }
+
+    public sealed class DepthOfFieldModeParameter : UnityEngine.Rendering.VolumeParameter<DepthOfFieldMode> { }
+
     public sealed class DepthOfField : VolumeComponent
     {
+        public DepthOfFieldModeParameter mode = new DepthOfFieldModeParameter();
         public MinFloatParameter focusDistance = new MinFloatParameter(10f, 0.1f);
     }
 }

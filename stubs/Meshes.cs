@@ -20,6 +20,7 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
+        public Rendering.IndexFormat indexFormat = Rendering.IndexFormat.UInt16;
         public int vertexCount => verts.Length;
         public Bounds bounds => box;
         public int blendShapeCount => shapes.Count;
@@ -54,6 +55,11 @@ namespace UnityEngine
             if (tris.Any(i => i < 0 || i >= verts.Length))
             {
                 Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+                return;
+            }
+            if (indexFormat == Rendering.IndexFormat.UInt16 && tris.Any(i => i > ushort.MaxValue))
+            {
+                Debug.LogError("Failed setting triangles. 16-bit indices reach no vertex past 65535.");
                 return;
             }
             subMeshes[submesh] = (int[])tris.Clone();

@@ -34,6 +34,8 @@ namespace UnityEngine
         /// <summary>Runs at the end of the frame.</summary>
         public static void Destroy(Object obj) => EngineHost.destroyQueue.Add(obj);
 
+        public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);
+
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -231,6 +233,8 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) =>
             EngineHost.invokes.Add((this, methodName, Time.time + time));
+
+        public void CancelInvoke(string methodName) => EngineHost.invokes.RemoveAll(i => i.owner == this && i.method == methodName);
     }
 
     public class YieldInstruction { }
@@ -289,7 +293,7 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        internal Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
+        public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
         public Vector3 forward => rotation * Vector3.forward;
 

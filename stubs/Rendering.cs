@@ -53,6 +53,7 @@ namespace UnityEngine
 
         public ComputeBuffer(int count, int stride)
         {
+            if (count <= 0) throw new ArgumentException("Attempting to create a zero length compute buffer", nameof(count));
             this.count = count;
             this.stride = stride;
             bytes = new byte[count * stride];

@@ -32,6 +32,22 @@ public class MeshTests : SceneTest
     }
 
     [Fact]
+    public void SliceGivesAHalfPast65535VerticesThirtyTwoBitIndices()
+    {
+        GameObject strip = GameObject.CreatePrimitive(PrimitiveType.Quad);
+        var mesh = new Mesh();
+        mesh.SetVertices(Enumerable.Range(0, 22002).Select(i => new Vector3(i * 0.01f, 1f + i % 2, 0f)).ToList());
+        mesh.SetUVs(0, Enumerable.Repeat(new Vector2(0f, 0f), 22002).ToList());
+        mesh.SetTriangles(Enumerable.Range(0, 22000).SelectMany(i => new[] { i, i + 1, i + 2 }).ToArray(), 0);
+        mesh.RecalculateNormals();
+        strip.GetComponent<MeshFilter>().sharedMesh = mesh;
+
+        var (upper, _) = MeshSlicer.Slice(strip, Vector3.zero, Vector3.up);
+        Assert.Equal(66000, upper.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+        Assert.DoesNotContain(Debug.messages, m => m.StartsWith("Error"));
+    }
+
+    [Fact]
     public void SliceWithoutMeshFilterThrows()
     {
         Assert.Throws<InvalidOperationException>(() => MeshSlicer.Slice(new GameObject("Empty"), Vector3.zero, Vector3.up));
@@ -71,10 +87,20 @@ public class MeshTests : SceneTest
         viewer.transform.position += Vector3.right * 0.1f;
         EngineHost.RunFrame(Dt);
         Assert.NotSame(first, filter.sharedMesh);
+        Assert.False(first);
 
         EngineHost.DrawGizmos();
         Assert.Equal(filter.sharedMesh.triangles.Length, Gizmos.drawn.Count(g => g.shape == "line"));
         Assert.All(Gizmos.drawn, g => Near(-2f, g.a.y));
+    }
+
+    [Fact]
+    public void PlaneWithoutACameraWaitsForOne()
+    {
+        CameraTessellatedPlane plane = DemoScene.TessellatedPlane(null);
+        EngineHost.RunFrame(Dt);
+        Assert.DoesNotContain(Debug.messages, m => m.StartsWith("Error"));
+        Assert.Null(plane.GetComponent<MeshFilter>().sharedMesh);
     }
 
     [Fact]
@@ -99,5 +125,19 @@ public class MeshTests : SceneTest
         Assert.False(edges.IsValid());
         EngineHost.RunFrame(Dt);
         Assert.Empty(Graphics.drawn);
+    }
+
+    [Fact]
+    public void DrawModesGiveAMeshWithoutNormalsOrUVsZeros()
+    {
+        DemoScene.MainCamera();
+        Mesh mesh = DemoScene.DrawModes().GetComponent<MeshFilter>().sharedMesh;
+        mesh.normals = new Vector3[0];
+        mesh.uv = new Vector2[0];
+        EngineHost.Play();
+        EngineHost.RunFrame(Dt);
+
+        Assert.DoesNotContain(Debug.messages, m => m.StartsWith("Error"));
+        Assert.Equal(24, ((ComputeBuffer)Graphics.drawn[0].properties["_UVs"]).count);
     }
 }

@@ -58,7 +58,8 @@ public class MotionTests : SceneTest
     [Fact]
     public void LoaderHoldsTheScenesAndEnablesTheTimelineWhenAllReachNinetyPercent()
     {
-        var (loader, timeline) = DemoScene.SceneLoader("Forest", "Caves");
+        // An empty name is skipped and not waited for.
+        var (loader, timeline) = DemoScene.SceneLoader("Forest", "", "Caves");
         EngineHost.Play();
         Run(3 * Dt);
         Assert.False(timeline.activeSelf);
@@ -123,8 +124,8 @@ public class MotionTests : SceneTest
         Assert.True(mover.transform.position.y > 0.9f);
         Near(2f, mover.transform.position.x);
 
+        // The step under way stops with the sequence.
         mover.StopSequence();
-        Run(1f);
         Vector3 stopped = mover.transform.position;
         Run(1f);
         Assert.Equal(stopped, mover.transform.position);
@@ -141,10 +142,21 @@ public class MotionTests : SceneTest
         EngineHost.Play();
         Run(0.75f + Dt);
 
-        // Step two runs 0.5 s; from 80 % of it the path bends from (2, 2, 0) toward (0, 0, 0).
+        // Step two runs 0.5 s; from 80 % of it, at (2, 1.6, 0), the path bends toward (0, 0, 0).
         Run(0.45f);
         Assert.True(mover.transform.position.x < 1.9f, $"at {mover.transform.position}");
-        Assert.True(mover.transform.position.y > 0.5f);
+        Assert.True(mover.transform.position.y > 1.5f);
+    }
+
+    [Fact]
+    public void MoverLoopingOneStepWithNoWaitLetsTheFramesRun()
+    {
+        var mover = new GameObject("Mover").AddComponent<ObjectMover>();
+        mover.loop = true;
+        mover.movementSteps.Add(new MovementStep { targetPosition = Vector3.right, moveSpeed = 4f });
+        EngineHost.Play();
+        Assert.True(System.Threading.Tasks.Task.Run(() => Run(0.5f)).Wait(5000), "the frames hang");
+        Near(Vector3.right, mover.transform.position);
     }
 
     [Fact]

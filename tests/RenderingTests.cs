@@ -26,6 +26,12 @@ public class RenderingTests : SceneTest
         Near(0.2365f, blend);
         Vector3 hit = new Vector3(30f, 2.5f / 3f, 2.5f);
         Near(Vector3.Lerp(new Vector3(30f, 0f, 0f), hit, blend), draws[0].matrices[0].MultiplyPoint(Vector3.zero));
+
+        // With the target cleared after Awake the fern is drawn unconformed.
+        fern.conformTarget = null;
+        EngineHost.RunFrame(Dt);
+        Assert.DoesNotContain(Debug.messages, m => m.StartsWith("Error"));
+        Assert.All(Graphics.drawn.Where(d => d.material == fern.material), d => Assert.All((float[])d.properties["_BlendFactorArray"], b => Assert.Equal(0f, b)));
     }
 
     [Fact]
@@ -89,6 +95,11 @@ public class RenderingTests : SceneTest
         grass.enabled = true;
         Assert.True(Blades(grass).IsValid());
         Assert.NotSame(buffer, Blades(grass));
+
+        // More blades than the buffer holds get a new buffer.
+        grass.bladeCount = 2000;
+        EngineHost.RunFrame(Dt);
+        Assert.Equal(2000, Blades(grass).count);
     }
 
     [Fact]
@@ -157,6 +168,7 @@ public class RenderingTests : SceneTest
 
         Assert.True(volume.profile.TryGet(out DepthOfField over));
         Assert.True(over.active);
+        Assert.True(over.mode.value == DepthOfFieldMode.Bokeh && over.mode.overrideState && over.focusDistance.overrideState);
         Near(15f, over.focusDistance.value);
         target.transform.position = new Vector3(0f, 0f, 20f);
         EngineHost.RunFrame(Dt);
