@@ -106,6 +106,8 @@ public class ObjectMover : MonoBehaviour
         }
 
         Vector3 currentPos = start;
+        // The blend's bezier begins where the straight path is at blendStartT.
+        Vector3 blendStart = Vector3.Lerp(start, end, step.easeCurve.Evaluate(step.blendStartT));
 
         while (t < duration)
         {
@@ -116,11 +118,9 @@ public class ObjectMover : MonoBehaviour
             Vector3 pos = Vector3.Lerp(start, end, easedT);
 
             // If blending enabled and entering blend phase, remap the position along a quadratic bezier
-            // that begins where the straight path is at blendStartT
             if (blending && normT >= step.blendStartT && normT <= step.blendEndT && nextTarget.HasValue)
             {
                 float blendPhase = Mathf.InverseLerp(step.blendStartT, step.blendEndT, normT);
-                Vector3 blendStart = Vector3.Lerp(start, end, step.easeCurve.Evaluate(step.blendStartT));
                 pos = QuadraticBezier(blendStart, end, nextTarget.Value, blendPhase);
             }
 
