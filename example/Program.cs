@@ -124,7 +124,7 @@ public static class Program
         Report(22, "", $"dispatch groups {water.waterCompute.dispatches.Last().x} x {water.waterCompute.dispatches.Last().y} for {cam.pixelWidth} x {cam.pixelHeight}, _ParticleCount {water.waterCompute.values["_ParticleCount"]}, quad at {cam.transform.InverseTransformPoint(GameObject.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).First(r => r.name == "WaterFullscreenQuad").transform.position)} in front of the camera");
 
         PrefabPool pool = beat.prefabPool;
-        Report(19, "PrefabPool", $"variant after the first beat: {pool.GetNextPrefab().name} (of {string.Join(", ", pool.prefabVariants.Select(p => p.name))})");
+        Report(19, "PrefabPool", $"variant after the first beat: {pool.GetCurrentPrefab().name} (of {string.Join(", ", pool.prefabVariants.Select(p => p.name))})");
         Report(11, "LetterBeatTimer", $"beat at 0.5 s: every block is now {string.Join(", ", scroller.GetComponentsInChildren<VoxelExplosionBlock>().Select(b => b.name).Distinct())}; letter scale pulsed to {scroller.GetComponentsInChildren<WaveLetterAnimator>().First().transform.localScale.x:F2}");
 
         RunFor(0.5f);

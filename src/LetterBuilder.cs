@@ -23,7 +23,7 @@ public class LetterBuilder : MonoBehaviour
         if (prefabPool == null || !VoxelPatterns.Letters.TryGetValue(c, out string[] rows))
             return;
 
-        GameObject prefab = prefabPool.GetNextPrefab();
+        GameObject prefab = prefabPool.GetCurrentPrefab();
         if (prefab == null)
             return;
 

@@ -7,10 +7,9 @@ public class PrefabPool : MonoBehaviour
     private int currentIndex = 0;
 
     /// <summary>
-    /// Despite its name, this returns the current variant without advancing; CyclePrefab is what
-    /// advances it.
+    /// Returns the current variant without advancing; CyclePrefab is what advances it.
     /// </summary>
-    public GameObject GetNextPrefab()
+    public GameObject GetCurrentPrefab()
     {
         if (prefabVariants.Count == 0) return null;
         return prefabVariants[currentIndex];

@@ -147,7 +147,7 @@ public class SkinnedMeshVoxelizer : MonoBehaviour
                     Vector3 worldPos = smrTransform.TransformPoint(voxelCenterLocal); // local -> world
 
                     // Get prefab from pool
-                    GameObject prefab = prefabPool.GetNextPrefab();
+                    GameObject prefab = prefabPool.GetCurrentPrefab();
                     // A null prefab skips the cell without cycling the pool, so the next cell asks
                     // for the same variant again.
                     if (prefab == null) continue;

@@ -94,7 +94,7 @@ public class LetterTests : SceneTest
         Assert.All(scroller.GetComponentsInChildren<VoxelExplosionBlock>(), b => Assert.Equal("BlockA(Clone)", b.name));
 
         EngineHost.RunFrame(Dt);
-        Assert.Equal("BlockB", beat.prefabPool.GetNextPrefab().name);
+        Assert.Equal("BlockB", beat.prefabPool.GetCurrentPrefab().name);
         VoxelExplosionBlock[] blocks = scroller.GetComponentsInChildren<VoxelExplosionBlock>();
         Assert.Equal(scroller.GetComponentsInChildren<LetterBuilder>().Sum(l => Filled(l.letter)), blocks.Length);
         Assert.All(blocks, b => Assert.Equal("BlockB(Clone)", b.name));
@@ -112,15 +112,15 @@ public class LetterTests : SceneTest
     public void PrefabPoolGivesTheCurrentVariantAndCyclesAround()
     {
         PrefabPool pool = DemoScene.Pool("Pool", "A", "B");
-        Assert.Equal("A", pool.GetNextPrefab().name);
+        Assert.Equal("A", pool.GetCurrentPrefab().name);
         pool.CyclePrefab();
-        Assert.Equal("B", pool.GetNextPrefab().name);
+        Assert.Equal("B", pool.GetCurrentPrefab().name);
         pool.CyclePrefab();
-        Assert.Equal("A", pool.GetNextPrefab().name);
+        Assert.Equal("A", pool.GetCurrentPrefab().name);
 
         PrefabPool empty = DemoScene.Pool("Empty");
         empty.CyclePrefab();
-        Assert.Null(empty.GetNextPrefab());
+        Assert.Null(empty.GetCurrentPrefab());
     }
 
     [Fact]
@@ -143,7 +143,7 @@ public class LetterTests : SceneTest
 
         // The beat at 0.5 s is skipped: same pool variant, same blocks.
         Run(0.75f);
-        Assert.Equal("BlockA", beat.prefabPool.GetNextPrefab().name);
+        Assert.Equal("BlockA", beat.prefabPool.GetCurrentPrefab().name);
         Assert.All(blocks, b => Assert.True(b));
 
         // Implode 1.5 s after X, 0.4 s of snapping back, unlock 0.6 s after the implode.
