@@ -16,16 +16,12 @@ public class VolumetricFogVolumeController : MonoBehaviour
 
     void Start()
     {
-        FogVolume[] fv = GameObject.FindObjectsByType<FogVolume>(FindObjectsSortMode.None);
-
-        volumes = new List<FogVolume>(fv);
+        volumes = new List<FogVolume>(GameObject.FindObjectsByType<FogVolume>(FindObjectsSortMode.None));
     }
 
     void OnEnable()
     {
-        FogVolume[] fv = GameObject.FindObjectsByType<FogVolume>(FindObjectsSortMode.None);
-
-        volumes = new List<FogVolume>(fv);
+        volumes = new List<FogVolume>(GameObject.FindObjectsByType<FogVolume>(FindObjectsSortMode.None));
         // Camera.main can be null in edit mode, and UpdateFogParameters then does nothing.
         _cam = Camera.main;
         UpdateFogParameters();
@@ -104,10 +100,10 @@ public class VolumetricFogVolumeController : MonoBehaviour
             blendedOffset += v.noiseOffset * w;
             blendedMaxDist += v.maxDistance * w;
             blendedStep += Mathf.Max(v.stepSize, 0f) * w;
-            blendedLightColor +=  v.lightContribution * w;
+            blendedLightColor += v.lightContribution * w;
             blendedLightScattering += v.lightScattering * w;
         }
-                blendedStep = Mathf.Max(blendedStep, 0f);
+        blendedStep = Mathf.Max(blendedStep, 0f);
 
         // Push to material
         fogMaterial.SetColor("_BottomColor", blendedBottom);
