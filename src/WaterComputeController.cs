@@ -61,8 +61,6 @@ public class WaterComputeController : MonoBehaviour
             enableRandomWrite = true
         };
         target.Create();
-        // Calling Create a second time on an already created texture has no further effect.
-        target.Create();
 
         // Send that final color onto the quad
         displayMaterial.SetTexture("_MainTex", target);
@@ -99,9 +97,6 @@ public class WaterComputeController : MonoBehaviour
         // Bind pixel‐grid dimensions
         waterCompute.SetInt("_Width", targetCamera.pixelWidth);
         waterCompute.SetInt("_Height", targetCamera.pixelHeight);
-        // Overwrites the value set just above; the two agree because target was created at the
-        // camera's pixel height.
-        waterCompute.SetInt("_Height", target.height);
 
         // 7) Disable gravity for particles
         var main = fluidParticles.main;
@@ -121,7 +116,7 @@ public class WaterComputeController : MonoBehaviour
 
         // Compute the height of the quad so it exactly fills the vertical FOV at near‐plane:
         //   height = 2 * tan(FOV/2) * nearClipPlane
-        float halfHeight = (Mathf.Tan(targetCamera.fieldOfView * Mathf.Deg2Rad * 0.5f) * (targetCamera.nearClipPlane + 0.01f));
+        float halfHeight = Mathf.Tan(targetCamera.fieldOfView * Mathf.Deg2Rad * 0.5f) * (targetCamera.nearClipPlane + 0.01f);
         float quadHeight = halfHeight * 2f;
         float quadWidth = quadHeight * targetCamera.aspect;
         screenQuad.transform.localScale = new Vector3(quadWidth, quadHeight, 1f);
