@@ -248,8 +248,8 @@ public static class MeshSlicer
         // needs 32-bit indices past 65535 vertices.
         Mesh upperMesh = new Mesh { name = mesh.name + "_Upper", subMeshCount = subMeshCount };
         Mesh lowerMesh = new Mesh { name = mesh.name + "_Lower", subMeshCount = subMeshCount };
-        upperMesh.indexFormat = upperVertsPerSub.Sum(v => v.Count) > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
-        lowerMesh.indexFormat = lowerVertsPerSub.Sum(v => v.Count) > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+        upperMesh.indexFormat = upperVertsPerSub.Sum(v => v.Count) > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16;
+        lowerMesh.indexFormat = lowerVertsPerSub.Sum(v => v.Count) > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16;
 
         // SetVertices replaces the whole vertex buffer, so each half gets all its submeshes'
         // vertices in one list. Each submesh's triangles index its own list from 0, so they are
