@@ -149,7 +149,7 @@ public class GrassWindController : MonoBehaviour
             grassBladeMesh,
             0,
             grassMaterial,
-            new Bounds(spawnCollider.bounds.center, spawnCollider.bounds.size),
+            spawnCollider.bounds,
             bladeCount);
     }
 }

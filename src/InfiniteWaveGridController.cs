@@ -181,7 +181,6 @@ public class InfiniteWaveGridController : MonoBehaviour
         // Keys are collected first because a Dictionary cannot be changed while it is being
         // enumerated.
         List<Vector2Int> toRemove = new List<Vector2Int>();
-        float leftCull = -spawnMargin;
 
         foreach (var kvp in spawned)
         {
@@ -190,7 +189,7 @@ public class InfiniteWaveGridController : MonoBehaviour
 
             if (viewport.z > 0f)
             {
-                if (viewport.x < leftCull || viewport.x > 1f + spawnMargin)
+                if (viewport.x < -spawnMargin || viewport.x > 1f + spawnMargin)
                 {
                     Destroy(data.instance.gameObject);
                     toRemove.Add(kvp.Key);
